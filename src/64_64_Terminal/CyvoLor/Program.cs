@@ -34,9 +34,13 @@ namespace CyvoLor
 
         private static void Main(string[] args)
         {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance); // code page 437 is not built into .NET
             Regex.CacheSize = 16; // cache a maximum of 16 compiled regex (we use near sixteen)
-            Console.BufferHeight = 2000; // buffer out the terminal
-            Console.WindowWidth = 142;
+            if (OperatingSystem.IsWindows())
+            {
+                Console.BufferHeight = 2000; // buffer out the terminal
+                Console.WindowWidth = 142;
+            }
 
             // register a CTRL + C cancel key press handler
             Console.CancelKeyPress += ConsoleOnCancelKeyPress;
@@ -381,7 +385,7 @@ namespace CyvoLor
 
                 _serialPort.DataReceived -= OnSerialPortDataReceived;
 
-                fs.Load(new FileInfo(filePath), baud);
+                fs.Load(new FileInfo(filePath), baud, id);
             }
             finally
             {

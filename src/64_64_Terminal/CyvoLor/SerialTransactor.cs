@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Ports;
+using System.Linq;
 
 namespace CyvoLor
 {
@@ -145,7 +146,10 @@ namespace CyvoLor
         /// <seealso cref="SerialPort.GetPortNames" />
         public static List<string> GetPortNames()
         {
-            return new List<string>(SerialPort.GetPortNames());
+            var names = new List<string>(SerialPort.GetPortNames());
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+                names.AddRange(Directory.GetFiles(".", "COM*").Select(Path.GetFileName)); // ports linked into the working folder
+            return names;
         }
 
         /// <inheritdoc />
