@@ -39,10 +39,7 @@ namespace CyvoLor.Tests
         [Fact]
         public void ATypedCommandReachesTheUnitAndItsReplyIsShown()
         {
-            using var terminal = new Terminal();
-            terminal.Device("COM7", "A", 19200);
-            terminal.Start();
-            terminal.Connect();
+            using var terminal = Terminal.Connected();
             terminal.Send("AON");
             terminal.Until("A OK ON");
         }
@@ -52,10 +49,7 @@ namespace CyvoLor.Tests
         {
             var resx = XDocument.Load(Path.Combine(Terminal.Root, "src", "64_64_Terminal", "CyvoLor", "Properties", "Resources.resx"));
             var help = resx.Descendants("data").Single(x => (string) x.Attribute("name") == "README").Element("value").Value;
-            using var terminal = new Terminal();
-            terminal.Device("COM7", "A", 19200);
-            terminal.Start();
-            terminal.Connect();
+            using var terminal = Terminal.Connected();
             terminal.Send("help");
             terminal.Until(help.Replace("\r\n", "\n"));
             terminal.Send("exit");
@@ -65,10 +59,7 @@ namespace CyvoLor.Tests
         [Fact]
         public void GetTimeoutShowsTheTimeoutThatWasSet()
         {
-            using var terminal = new Terminal();
-            terminal.Device("COM7", "A", 19200);
-            terminal.Start();
-            terminal.Connect();
+            using var terminal = Terminal.Connected();
             terminal.Send("set timeout 500");
             terminal.Until("Timeout: 500 milliseconds.");
             terminal.Send("get timeout");
@@ -78,10 +69,7 @@ namespace CyvoLor.Tests
         [Fact]
         public void BaudChangesTheRateThePortTalksAt()
         {
-            using var terminal = new Terminal();
-            terminal.Device("COM7", "A", 19200);
-            terminal.Start();
-            terminal.Connect();
+            using var terminal = Terminal.Connected();
             terminal.Send("baud 38400");
             terminal.Until("Baud Rate: 38400");
             terminal.Send("AON");
@@ -95,10 +83,7 @@ namespace CyvoLor.Tests
         [Fact]
         public void LoggingWritesRepliesToTheLogAndClearLogEmptiesIt()
         {
-            using var terminal = new Terminal();
-            terminal.Device("COM7", "A", 19200);
-            terminal.Start();
-            terminal.Connect();
+            using var terminal = Terminal.Connected();
             terminal.Send("toggle logging");
             terminal.Until("Logging to: ");
             var log = Path.Combine(terminal.Folder, terminal.Until("\n").Trim());
@@ -113,10 +98,7 @@ namespace CyvoLor.Tests
         [Fact]
         public void DisconnectClosesThePortAndAsksForOneAgain()
         {
-            using var terminal = new Terminal();
-            terminal.Device("COM7", "A", 19200);
-            terminal.Start();
-            terminal.Connect();
+            using var terminal = Terminal.Connected();
             terminal.Send("disconnect");
             terminal.Until("Disconnected/closed COM port.");
             terminal.Connect();

@@ -10,10 +10,7 @@ namespace CyvoLor.Tests
         [Fact]
         public void FindReportsTheUnitOnTheOpenPortAtItsBaudRate()
         {
-            using var terminal = new Terminal();
-            terminal.Device("COM7", "A", 19200);
-            terminal.Start();
-            terminal.Connect();
+            using var terminal = Terminal.Connected();
             terminal.Send("find");
             var search = terminal.Until("Done searching for devices...", 60);
             Assert.Single(Regex.Matches(search, "Found device"));
@@ -43,10 +40,7 @@ namespace CyvoLor.Tests
         [Fact]
         public void DumpShowsTheRegistersUntilTheyRepeatThenEachTable()
         {
-            using var terminal = new Terminal();
-            terminal.Device("COM7", "A", 19200);
-            terminal.Start();
-            terminal.Connect();
+            using var terminal = Terminal.Connected();
             terminal.Send("dump all a");
             var lines = terminal.Until("Dump complete.", 60).Split('\n').Where(x => x.Trim() != "").ToList();
             // the stand-in's registers past R12 read 0: the 25th 0 in a row, R37, ends the catch
@@ -61,12 +55,9 @@ namespace CyvoLor.Tests
         [Fact]
         public void BootloadLoadsTheFirmwareAndChecksTheVersionTheUnitReports()
         {
-            using var terminal = new Terminal();
-            terminal.Device("COM7", "A", 19200);
+            using var terminal = Terminal.Connected();
             File.WriteAllLines(Path.Combine(terminal.Folder, "fw_1v2.3.fwf"), new[] { ":1000000001", "", ":1000100002", ":00000001FF" });
             File.WriteAllLines(Path.Combine(terminal.Folder, "fw_1v3.0.fwf"), new[] { ":00000001FF" });
-            terminal.Start();
-            terminal.Connect();
 
             // a missing file: the error, and the unit is left in its boot loader at 115200
             terminal.Send($"bootload 115200 {terminal.Folder}/gone_1v2.3.fwf");
@@ -88,11 +79,8 @@ namespace CyvoLor.Tests
         [Fact]
         public void CycleSendsBothCommandsUntilItsCountOrCtrlBreak()
         {
-            using var terminal = new Terminal();
-            terminal.Device("COM7", "A", 19200);
             // a background job's children inherit SIGINT and SIGQUIT ignored
-            terminal.Start("env", "--default-signal=INT,QUIT");
-            terminal.Connect();
+            using var terminal = Terminal.Connected("env", "--default-signal=INT,QUIT");
             terminal.Send("cycle [AON] [AOFF] 200 200 2");
             var shown = terminal.Until("Completed running cycle. Number of cycles completed: 2.");
             Assert.Equal(2, Regex.Matches(shown, "Command: aon\n").Count);
@@ -113,11 +101,8 @@ namespace CyvoLor.Tests
         [Fact]
         public void ScriptSendsEachLineInEachCycle()
         {
-            using var terminal = new Terminal();
-            terminal.Device("COM7", "A", 19200);
+            using var terminal = Terminal.Connected();
             File.WriteAllLines(Path.Combine(terminal.Folder, "s.txt"), new[] { "AON", "AOFF" });
-            terminal.Start();
-            terminal.Connect();
             terminal.Send($"script {terminal.Folder}/s.txt 2 200");
             var shown = terminal.Until("Completed running cycle. Number of cycles completed: 2.");
             Assert.Equal(2, Regex.Matches(shown, "A OK ON\n").Count);

@@ -32,6 +32,26 @@ namespace CyvoLor.Tests
 
         public string Folder { get; }
 
+        /// <summary>
+        ///     Starts unit A at 19200 baud on COM7, then the terminal connected to it.
+        /// </summary>
+        public static Terminal Connected(params string[] wrapper)
+        {
+            var terminal = new Terminal();
+            try
+            {
+                terminal.Device("COM7", "A", 19200);
+                terminal.Start(wrapper);
+                terminal.Connect();
+                return terminal;
+            }
+            catch
+            {
+                terminal.Dispose();
+                throw;
+            }
+        }
+
         public static string Root
         {
             get
