@@ -89,7 +89,7 @@ namespace CyvoLor.Tests
             var log = Path.Combine(terminal.Folder, terminal.Until("\n").Trim());
             terminal.Send("AON");
             terminal.Until("A OK ON");
-            Assert.Contains("A OK ON", File.ReadAllText(log));
+            Assert.Matches(@"\nLogging enabled: True\. \[[^\]]+\]\nLogging to: .* \[[^\]]+\]\n(.*\n)*A OK ON \[", File.ReadAllText(log));
             terminal.Send("clear log");
             terminal.Until("Log cleared @ ");
             Assert.DoesNotContain("A OK ON", File.ReadAllText(log));

@@ -83,7 +83,7 @@ namespace CyvoLor.Tests
             using var terminal = Terminal.Connected("env", "--default-signal=INT,QUIT");
             terminal.Send("cycle [AON] [AOFF] 200 200 2");
             var shown = terminal.Until("Completed running cycle. Number of cycles completed: 2.");
-            Assert.Equal(2, Regex.Matches(shown, "Command: aon\n").Count);
+            Assert.Equal(2, Regex.Matches(shown, "Command: AON\n").Count);
             Assert.Equal(2, Regex.Matches(shown, "A OK ON\n").Count);
             Assert.Equal(2, Regex.Matches(shown, "A OK OFF\n").Count);
 
@@ -102,16 +102,17 @@ namespace CyvoLor.Tests
         public void ScriptSendsEachLineInEachCycle()
         {
             using var terminal = Terminal.Connected();
-            File.WriteAllLines(Path.Combine(terminal.Folder, "s.txt"), new[] { "AON", "AOFF" });
-            terminal.Send($"script {terminal.Folder}/s.txt 2 200");
+            File.WriteAllLines(Path.Combine(terminal.Folder, "Script.txt"), new[] { "AON", "AOFF" });
+            terminal.Send($"script {terminal.Folder}/Script.txt 2 200");
             var shown = terminal.Until("Completed running cycle. Number of cycles completed: 2.");
             Assert.Equal(2, Regex.Matches(shown, "A OK ON\n").Count);
             Assert.Equal(2, Regex.Matches(shown, "A OK OFF\n").Count);
 
             terminal.Send($"script {terminal.Folder}/none.txt 1 50");
             terminal.Until("Unable to find file at location: ");
-            terminal.Send($"script {terminal.Folder}/s.txt 2");
-            terminal.Until("There was an error performing the action attributed with the script");
+            terminal.Send($"script {terminal.Folder}/Script.txt 1");
+            terminal.Until("Completed running cycle. Number of cycles completed: 1.");
+            terminal.Until("A OK OFF\n");
         }
     }
 }

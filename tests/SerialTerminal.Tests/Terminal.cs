@@ -25,7 +25,6 @@ namespace CyvoLor.Tests
 
         public Terminal()
         {
-            // lowercase: the terminal lowercases the paths of scripts
             Folder = Path.Combine(Path.GetTempPath(), "serialterminal" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Folder);
         }

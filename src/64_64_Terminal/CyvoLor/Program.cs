@@ -164,7 +164,7 @@ namespace CyvoLor
                 if (!File.Exists(_logFile))
                     File.AppendAllText(_logFile, "Log Created [" + DateTime.Now + "]" + Environment.NewLine);
 
-                File.AppendAllText(_logFile, message.Replace("\r", " [" + DateTime.Now + "]\r"));
+                File.AppendAllText(_logFile, message.Replace(Environment.NewLine, " [" + DateTime.Now + "]" + Environment.NewLine));
             }
             else
             {
@@ -254,7 +254,7 @@ namespace CyvoLor
         private static void WriteLineAndLog(string text, bool appendTimeStamp = true)
         {
             if (_loggingEnabled)
-                Log(text, appendTimeStamp);
+                Log(text + Environment.NewLine, appendTimeStamp);
 
             Console.WriteLine(text);
         }
@@ -597,7 +597,7 @@ namespace CyvoLor
                 // run a cycle command
                 Tuple.Create(Regex.Match(commandLower, @"cycle \[(?<on>.*?)\] \[(?<off>.*?)\] (?<commandDelay>\d+) (?<sequenceDelay>\d+)(?<cycles> \d+)?(?<mute> mute)?"), new Action(() =>
                 {
-                    var m = Regex.Match(commandLower, @"cycle \[(?<on>.*?)\] \[(?<off>.*?)\] (?<commandDelay>\d+) (?<sequenceDelay>\d+)(?<cycles> \d+)?(?<mute> mute)?");
+                    var m = Regex.Match(command, @"cycle \[(?<on>.*?)\] \[(?<off>.*?)\] (?<commandDelay>\d+) (?<sequenceDelay>\d+)(?<cycles> \d+)?(?<mute> mute)?", RegexOptions.IgnoreCase);
                     RunCycle(m.Groups["on"].Value, m.Groups["off"].Value, int.Parse(m.Groups["commandDelay"].Value), int.Parse(m.Groups["sequenceDelay"].Value),
                         m.Groups["cycles"].Success ? int.Parse(m.Groups["cycles"].Value) : 0, m.Groups["mute"].Success);
 
@@ -606,8 +606,8 @@ namespace CyvoLor
                 // run a script
                 Tuple.Create(Regex.Match(commandLower, @"script (?<path>((?:[^\/]*\/)*)(.*txt)) (?<cycles>\d+)(?<lineDelay> \d+)?"), new Action(() =>
                 {
-                    var m = Regex.Match(commandLower, @"script (?<path>((?:[^\/]*\/)*)(.*txt)) (?<cycles>\d+)(?<lineDelay> \d+)(?<mute> mute)?");
-                    RunScript(m.Groups["path"].Value, int.Parse(m.Groups["lineDelay"].Value), int.Parse(m.Groups["cycles"].Value), m.Groups["mute"].Success);
+                    var m = Regex.Match(command, @"script (?<path>((?:[^\/]*\/)*)(.*txt)) (?<cycles>\d+)(?<lineDelay> \d+)?(?<mute> mute)?", RegexOptions.IgnoreCase);
+                    RunScript(m.Groups["path"].Value, m.Groups["lineDelay"].Success ? int.Parse(m.Groups["lineDelay"].Value) : 0, int.Parse(m.Groups["cycles"].Value), m.Groups["mute"].Success);
                 })),
             };
 
