@@ -47,7 +47,7 @@ namespace CyvoLor.Tests
         [Fact]
         public void HelpPrintsTheHelpTextAndExitEndsTheProgram()
         {
-            var resx = XDocument.Load(Path.Combine(Terminal.Root, "src", "64_64_Terminal", "CyvoLor", "Properties", "Resources.resx"));
+            var resx = XDocument.Load(Path.Combine(Terminal.Root, "src", "CyvoLor", "Properties", "Resources.resx"));
             var help = resx.Descendants("data").Single(x => (string) x.Attribute("name") == "README").Element("value").Value;
             using var terminal = Terminal.Connected();
             terminal.Send("help");
