@@ -164,7 +164,7 @@ namespace CyvoLor
             {
                 //send the data to the device
                 _serialTransactor.Send(identifier + data[i] + "\r\r\r\r");
-                int currentPercentage = (int)Math.Ceiling((float)(i + 1) / (float)data.Count * 100);
+                int currentPercentage = (int)Math.Ceiling((float)(i + 1) / data.Count * 100);
                 OnProgressUpdate(currentPercentage);
             }
         }

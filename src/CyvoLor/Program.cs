@@ -210,7 +210,7 @@ namespace CyvoLor
                         if (int.TryParse(result.Split(new[] { '=' }).Last(), out var p))
                             _queue.Enqueue(p);
 
-                        if (_queue.Count == 25 && _queue.ToArray().ToList().All(x => x == _queue.ToArray()[0]))
+                        if (_queue.Count == 25 && _queue.ToArray().All(x => x == _queue.ToArray()[0]))
                             break;
                     }
                     catch
@@ -446,7 +446,7 @@ namespace CyvoLor
                 {
                     try
                     {
-                        WriteLineAndLog($"Cycle#: {c}, Line#: {l}, Elapsed Min.:{Math.Round((decimal) sw.ElapsedMilliseconds / 1000M / 60M, 5):F5}, Command: {line}");
+                        WriteLineAndLog($"Cycle#: {c}, Line#: {l}, Elapsed Min.:{Math.Round(sw.ElapsedMilliseconds / 1000M / 60M, 5):F5}, Command: {line}");
                         _serialPort.WriteLine(line);
                         Thread.Sleep(lineDelay);
                     }
@@ -463,7 +463,7 @@ namespace CyvoLor
             }
 
             WriteLineAndLog("");
-            WriteLineAndLog($"Completed running cycle. Number of cycles completed: {c}. Elapsed: {Math.Round((decimal) sw.ElapsedMilliseconds / 1000M / 60M, 5)} minutes.");
+            WriteLineAndLog($"Completed running cycle. Number of cycles completed: {c}. Elapsed: {Math.Round(sw.ElapsedMilliseconds / 1000M / 60M, 5)} minutes.");
             _muteResponse = false;
             _isCycling = false;
         }
@@ -479,11 +479,11 @@ namespace CyvoLor
             {
                 try
                 {
-                    WriteLineAndLog($"Cycle#: {i}, Elapsed Min.:{Math.Round((decimal) sw.ElapsedMilliseconds / 1000M / 60M, 5):F5}, Command: {onCommand}");
+                    WriteLineAndLog($"Cycle#: {i}, Elapsed Min.:{Math.Round(sw.ElapsedMilliseconds / 1000M / 60M, 5):F5}, Command: {onCommand}");
                     _serialPort.WriteLine(onCommand);
                     Thread.Sleep(delayBetweenCommands);
 
-                    WriteLineAndLog($"Cycle#: {i}, Elapsed Min.:{Math.Round((decimal) sw.ElapsedMilliseconds / 1000M / 60M, 5):F5}, Command: {offCommand}");
+                    WriteLineAndLog($"Cycle#: {i}, Elapsed Min.:{Math.Round(sw.ElapsedMilliseconds / 1000M / 60M, 5):F5}, Command: {offCommand}");
                     _serialPort.WriteLine(offCommand);
                     Thread.Sleep(sequenceCommands);
                 }
@@ -499,7 +499,7 @@ namespace CyvoLor
             }
 
             WriteLineAndLog("");
-            WriteLineAndLog($"Completed running cycle. Number of cycles completed: {i - 1}. Elapsed: {Math.Round((decimal) sw.ElapsedMilliseconds / 1000M / 60M, 5)} minutes.");
+            WriteLineAndLog($"Completed running cycle. Number of cycles completed: {i - 1}. Elapsed: {Math.Round(sw.ElapsedMilliseconds / 1000M / 60M, 5)} minutes.");
             _muteResponse = false;
             _isCycling = false;
         }
