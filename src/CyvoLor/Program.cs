@@ -96,7 +96,7 @@ namespace CyvoLor
                     try
                     {
                         // attempt to open the serial port
-                        _serialPort = new SerialPort("COM" + comPort, baud, Parity.None, 8, StopBits.One)
+                        _serialPort = new SerialPort("COM" + comPort, baud, Parity.None, SerialTransactor.DefaultDataBits, StopBits.One)
                         {
                             Handshake = Handshake.None,
                             NewLine = "\r"
